@@ -1,6 +1,5 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Markup;
 using UniversitySchedule.Core;
 using UniversitySchedule.Win.Platform;
 
@@ -9,7 +8,7 @@ using System.Linq;
 
 namespace UniversitySchedule.Win;
 
-public class App : Application, IXamlMetadataProvider
+public partial class App : Application
 {
     public static ScheduleStore Store { get; } = new();
     public static MainWindow? Root { get; private set; }
@@ -105,48 +104,4 @@ public class App : Application, IXamlMetadataProvider
         }
 
     }
-
-    private UniversitySchedule.Win.UniversitySchedule_Win_XamlTypeInfo.XamlMetaDataProvider _AppProvider
-    {
-        get
-        {
-            if (__appProvider == null)
-            {
-                __appProvider = new UniversitySchedule.Win.UniversitySchedule_Win_XamlTypeInfo.XamlMetaDataProvider();
-            }
-            return __appProvider;
-        }
-    }
-
-
-    public Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(global::System.Type type)
-    {
-        return _AppProvider.GetXamlType(type);
-    }
-    public Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(string fullName)
-    {
-        return _AppProvider.GetXamlType(fullName);
-    }
-    public Microsoft.UI.Xaml.Markup.XmlnsDefinition[] GetXmlnsDefinitions()
-    {
-        return _AppProvider.GetXmlnsDefinitions();
-    }
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    public void InitializeComponent()
-    {
-        if (_contentLoaded)
-            return;
-
-        _contentLoaded = true;
-
-        global::System.Uri resourceLocator = new Uri("ms-appx:///App.xaml");
-        Microsoft.UI.Xaml.Application.LoadComponent(this, resourceLocator);
-    }
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
-    private bool _contentLoaded;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
-    private UniversitySchedule.Win.UniversitySchedule_Win_XamlTypeInfo.XamlMetaDataProvider __appProvider;
 }

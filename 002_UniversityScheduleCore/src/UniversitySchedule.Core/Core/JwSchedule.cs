@@ -265,6 +265,39 @@ public static class MiniHtml
     }
 }
 
+/// <summary>HTML 实体转文字：命名实体与十进制、十六进制数字实体。</summary>
+public static class HtmlText
+{
+    public static string DecodeEntities(string text) => System.Net.WebUtility.HtmlDecode(text);
+}
+
+/// <summary>抓取步骤：请求一个页面，可用 save 里的正则存下值给后面的步骤和登录表单用。</summary>
+public sealed class JwStep
+{
+    public string Id { get; set; } = "";
+    public string Url { get; set; } = "";
+    public string Method { get; set; } = "GET";
+    public Dictionary<string, string> Params { get; set; } = new();
+    public Dictionary<string, string> Headers { get; set; } = new();
+    public List<JwSave> Save { get; set; } = new();
+}
+
+/// <summary>登录表单；fields 里可写 {user}、{pass}、{captcha} 和步骤存下的 {名字}。</summary>
+public sealed class JwLogin
+{
+    public string Url { get; set; } = "";
+    public string Method { get; set; } = "POST";
+    public Dictionary<string, string> Fields { get; set; } = new();
+    public Dictionary<string, string> Headers { get; set; } = new();
+    /// <summary>登录返回页里出现这些字就算失败。</summary>
+    public List<string> FailText { get; set; } = new();
+    /// <summary>登录后停在含这些片段的地址就算失败。</summary>
+    public List<string> FailUrl { get; set; } = new();
+    /// <summary>登录后抓到的课表、考试页里出现这些字（或地址片段），说明会话没生效。</summary>
+    public List<string> VerifyFailText { get; set; } = new();
+    public List<string> VerifyFailUrl { get; set; } = new();
+}
+
 public sealed class JwSave
 {
     public string Name { get; set; } = "";

@@ -77,7 +77,7 @@ public static class DailyBriefMath
     }
 
     public static List<DailyBriefPlan> PlansFor(AppData data, ReminderSettings reminder, DateOnly date, DateTime now)
-        => Plans(ReminderMath.UpcomingClassEvents(data, now, lookaheadDays: 8), reminder, date);
+        => Plans(ReminderMath.UpcomingClassEvents(data, now, horizonDays: 8), reminder, date);
 }
 
 public sealed class DailyBriefPlan
