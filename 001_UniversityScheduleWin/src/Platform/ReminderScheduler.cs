@@ -236,14 +236,14 @@ public sealed class ReminderScheduler : IDisposable
         // Toast 决策仍用 state
         var tKey = Key(state.Event, 0, $"{state.Phase}|{state.IndexInBlock}");
         if (!_fired.Add(tKey)) return;
-        if (state.Phase == FocusPhase.ClassStarted)
+        if (state.Phase == FocusPhase.StartAck)
         {
             var body = state.Event.TimeRangeText + " · " + state.Event.CompactSlotLabel;
             bool resumeAfterBreak = countdownOn && ReminderMath.ResumesAfterBreak(state);
             var title = "《" + state.Event.Course.Name + "》" + (resumeAfterBreak ? "继续上课" : "上课了");
             ToastChannel.Show(title, body, channelKey: "focus");
         }
-        else if (state.Phase == FocusPhase.Break)
+        else if (state.Phase == FocusPhase.EndAck)
         {
             var body = state.Event.TimeRangeText + " · " + state.Event.CompactSlotLabel;
             bool breakCountdown = countdownOn && ReminderMath.BreakFollows(state);
@@ -254,7 +254,7 @@ public sealed class ReminderScheduler : IDisposable
 
     private static double ProgressOf(FocusState state, DateTime now)
     {
-        if (state.Phase != FocusPhase.Class) return 0;
+        if (state.Phase != FocusPhase.In) return 0;
         var e = state.Event;
         double total = (e.EndDateTime - e.StartDateTime).TotalSeconds;
         if (total <= 0) return 0;
@@ -264,7 +264,7 @@ public sealed class ReminderScheduler : IDisposable
     /// <summary>进度窗：上课即本节真实时长。</summary>
     private static (DateTime Start, DateTime End)? ProgressWindowOf(FocusState state)
     {
-        if (state.Phase != FocusPhase.Class) return null;
+        if (state.Phase != FocusPhase.In) return null;
         var e = state.Event;
         return e.EndDateTime > e.StartDateTime ? (e.StartDateTime, e.EndDateTime) : null;
     }
@@ -272,7 +272,7 @@ public sealed class ReminderScheduler : IDisposable
     /// <summary>环倒计时即时剩余比例（刚上课强制 1；无窗口为 0；其余按窗口边界，制于 [0,1]）。</summary>
     private static double RingRemainingOf(FocusState state, DateTime now, int advanceMinutes, bool breakOn)
     {
-        if (state.Phase == FocusPhase.ClassStarted) return 1.0;   // 上课：环满。
+        if (state.Phase == FocusPhase.StartAck) return 1.0;   // 上课：环满。
         var w = RingWindowOf(state, advanceMinutes, breakOn);
         if (w is not (DateTime s, DateTime eEnd)) return 0;   // 无窗口：空环。
         double total = (eEnd - s).TotalSeconds;
@@ -287,14 +287,14 @@ public sealed class ReminderScheduler : IDisposable
         var e = state.Event;
         switch (state.Phase)
         {
-            case FocusPhase.Upcoming:
+            case FocusPhase.Pre:
                 DateTime start = e.StartDateTime;
                 DateTime lo = breakOn && state.IndexInBlock > 1
                     ? state.Block[state.IndexInBlock - 2].EndDateTime
                     : start.AddMinutes(-Math.Max(advanceMinutes, 1));
                 return start > lo ? (lo, start) : null;
 
-            case FocusPhase.Class:
+            case FocusPhase.In:
                 return e.EndDateTime > e.StartDateTime ? (e.StartDateTime, e.EndDateTime) : null;
 
             default:

@@ -134,6 +134,36 @@ public sealed partial class HolidayEditDialog : ContentDialog
         }
     }
 
+    private void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+    {
+        ErrorText.Visibility = Visibility.Collapsed;
+        string name = NameBox.Text.Trim();
+        if (name.Length == 0) { Fail(args, "请填写节假日名称。"); return; }
+        if (StartPicker.Date is not { } start) { Fail(args, "请选择放假开始日期。"); return; }
+        var end = EndPicker.Date ?? start;
+        if (end.Date < start.Date) { Fail(args, "放假结束不能早于开始。"); return; }
+
+        var makeups = new List<HolidayMakeup>();
+        foreach (var editor in _makeups)
+        {
+            if (editor.Date.Date is not { } date || editor.Source.Date is not { } source)
+            {
+                Fail(args, "补课日和补哪天的课都要选好，或删掉这条补课。");
+                return;
+            }
+            makeups.Add(new HolidayMakeup { Date = date.ToString("yyyy-MM-dd"), SourceDate = source.ToString("yyyy-MM-dd") });
+        }
+
+        Result = new HolidayItem
+        {
+            Id = _original?.Id ?? Guid.NewGuid().ToString("N"),
+            Name = name,
+            OffStart = start.ToString("yyyy-MM-dd"),
+            OffEnd = end.ToString("yyyy-MM-dd"),
+            Makeups = makeups,
+        };
+    }
+
     private void Fail(ContentDialogButtonClickEventArgs args, string message)
     {
         args.Cancel = true;

@@ -10,7 +10,7 @@ namespace UniversitySchedule.Win.Pages;
 public sealed partial class AboutPage : Page, ICrumbProvider
 {
     private int _devTaps;
-    private DispatcherQueueTimer? _hintTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _hintTimer;
     private System.DateTime _lastTap = System.DateTime.MinValue;
 
     public AboutPage()
