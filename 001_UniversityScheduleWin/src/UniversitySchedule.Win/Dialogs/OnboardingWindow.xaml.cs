@@ -421,7 +421,7 @@ namespace UniversitySchedule.Win
         {
             try
             {
-                if ((await UsBackupService.ImportAsync(this, Content.XamlRoot, RootGrid.ActualTheme)).Success)
+                if ((await UsBackupService.ImportAsync(this, Content.XamlRoot, RootGrid.ActualTheme)).ok)
                     Finish();
             }
             catch (Exception ex)

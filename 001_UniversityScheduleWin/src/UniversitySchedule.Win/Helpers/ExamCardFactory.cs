@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using UniversitySchedule.Core;
 using UniversitySchedule.Win.Pages;
+using UniversitySchedule.Win.Platform;
 using Windows.UI;
 
 namespace UniversitySchedule.Win.Helpers;
