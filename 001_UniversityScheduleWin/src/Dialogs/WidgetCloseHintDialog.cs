@@ -51,7 +51,8 @@ public sealed class WidgetCloseHintWindow : Window
             },
         };
         SystemBackdrop = new Microsoft.UI.Xaml.Media.MicaBackdrop();
-        AppWindow.Resize(new Windows.Graphics.SizeInt32(460, 230));
+        var work = Microsoft.UI.Windowing.DisplayArea.Primary.WorkArea;
+        AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(work.X + (work.Width - 460) / 2, work.Y + (work.Height - 230) / 2, 460, 230));
         if (AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter)
         {
             presenter.IsAlwaysOnTop = true;
