@@ -37,8 +37,6 @@ public static class UscbCodec
     public static UscbExportResult Export(AppData data, string? rawJson, UscbWriter writer, byte[]? avatar)
     {
         var now = DateTimeOffset.Now;
-        var jw = JsonSerializer.SerializeToNode(data.Jw, Json)!.AsObject();
-        jw.Remove("password");
         var doc = new JsonObject
         {
             ["format"] = Format,
@@ -62,7 +60,7 @@ public static class UscbCodec
                 ["holidays"] = JsonSerializer.SerializeToNode(data.Holidays, Json),
                 ["swaps"] = JsonSerializer.SerializeToNode(data.Swaps, Json),
             },
-            ["jw"] = jw,
+            ["jw"] = JsonSerializer.SerializeToNode(data.Jw, Json),
             ["reminder"] = JsonSerializer.SerializeToNode(data.Reminder, Json),
             ["settings"] = JsonSerializer.SerializeToNode(data.Settings, Json),
         };
@@ -72,20 +70,19 @@ public static class UscbCodec
         var assets = doc["assets"] as JsonObject ?? new JsonObject();
         doc["assets"] = assets;
         assets.Remove("avatar");
-        var skipped = false;
-        if (avatar is { Length: > 0 })
+        var hasAvatar = avatar is { Length: > 0 };
+        if (hasAvatar) assets["avatar"] = Convert.ToBase64String(avatar!);
+        var json = doc.ToJsonString(Json);
+        var skipped = hasAvatar && Encoding.UTF8.GetByteCount(json) > MaxBytes;
+        if (skipped)
         {
-            assets["avatar"] = Convert.ToBase64String(avatar);
-            if (Encoding.UTF8.GetByteCount(doc.ToJsonString(Json)) > MaxBytes)
-            {
-                assets.Remove("avatar");
-                skipped = true;
-            }
+            assets.Remove("avatar");
+            json = doc.ToJsonString(Json);
         }
 
         return new UscbExportResult
         {
-            Json = doc.ToJsonString(Json),
+            Json = json,
             ContainsStudentId = !string.IsNullOrWhiteSpace(data.Jw.User),
             ContainsNickName = !string.IsNullOrWhiteSpace(data.Settings.NickName) && data.Settings.NickName != new AppSettings().NickName,
             AssetsSkipped = skipped,
