@@ -46,6 +46,8 @@ public class ReminderTests
 
         Assert.Equal("还有5分钟上课", FocusTitle(FocusStateFor(block, At(7, 55), 10)!));
         Assert.Equal("还有40分钟下课", FocusTitle(FocusStateFor(block, At(9, 0), 10)!));
+        Assert.Equal("上课了", FocusTitle(FocusStateFor(block, At(8, 0, 5), 10)!));
+        Assert.Equal("下课了", FocusTitle(FocusStateFor(block, At(9, 40, 5), 10)!));
     }
 
     [Fact]

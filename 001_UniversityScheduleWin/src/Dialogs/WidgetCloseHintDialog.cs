@@ -52,7 +52,9 @@ public sealed class WidgetCloseHintWindow : Window
         };
         SystemBackdrop = new Microsoft.UI.Xaml.Media.MicaBackdrop();
         var work = Microsoft.UI.Windowing.DisplayArea.Primary.WorkArea;
-        AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(work.X + (work.Width - 460) / 2, work.Y + (work.Height - 230) / 2, 460, 230));
+        var dpi = GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(this)); // MoveAndResize 用物理像素：按 DPI 放大
+        var (w, h) = dpi > 0 ? ((int)(460 * dpi / 96.0), (int)(230 * dpi / 96.0)) : (460, 230);
+        AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(work.X + (work.Width - w) / 2, work.Y + (work.Height - h) / 2, w, h));
         if (AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter)
         {
             presenter.IsAlwaysOnTop = true;
@@ -68,4 +70,7 @@ public sealed class WidgetCloseHintWindow : Window
         _result.TrySetResult(choice);
         Close();
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(IntPtr hwnd);
 }

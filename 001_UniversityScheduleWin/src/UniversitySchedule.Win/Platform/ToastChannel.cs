@@ -31,7 +31,10 @@ public static class ToastChannel
             var toast = new ToastNotification(xml) { Tag = channelKey, Group = "UniversitySchedule" };
             toast.Activated += (_, _) => App.Root?.RestoreFromBackground();
             var notifier = Notifier;
-            if (notifier.Setting != NotificationSetting.Enabled) return false;
+            NotificationSetting setting;
+            try { setting = notifier.Setting; }
+            catch { setting = NotificationSetting.Enabled; } // 非打包应用发出第一条通知前读它会抛：不算被关掉
+            if (setting != NotificationSetting.Enabled) return false;
             notifier.Show(toast);
             return true;
         }

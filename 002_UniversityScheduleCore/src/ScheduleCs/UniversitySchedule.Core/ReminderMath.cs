@@ -464,6 +464,8 @@ public static class ReminderMath
 
         if (breakOn && ResumesAfterBreak(state)) return "继续上课";
         if (breakOn && state.Phase == FocusPhase.EndAck && BreakFollows(state)) return "开始休息";
+        if (state.Phase == FocusPhase.StartAck) return "上课了";
+        if (state.Phase is FocusPhase.EndAck or FocusPhase.EndNext) return "下课了";
 
         var suffix = CountdownSuffix(state, breakOn);
         var breakNow = breakOn && BreakNow(state);
