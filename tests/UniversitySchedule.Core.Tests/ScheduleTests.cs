@@ -89,6 +89,17 @@ public class TimetableRuleTests
     }
 
     [Fact]
+    public void SwapSourceCheckFindsEachSlotOfACourse()
+    {
+        var data = Semester(Monday(slot: "第1-2节、第3-4节"));
+        bool Has(string slot) => SwapRules.HasSourceCoursesOn(new DateOnly(2026, 9, 14), [slot], data.Courses, data.Config, data.Holidays, data.Swaps);
+
+        Assert.True(Has("第1-2节"));
+        Assert.True(Has("第3-4节"));
+        Assert.False(Has("第5-6节"));
+    }
+
+    [Fact]
     public void RetakeUnderARegularClassIsHidden()
     {
         var data = Semester(Monday(), Monday("高数（重修）"), Monday("线代（重修）", "第3-4节"));

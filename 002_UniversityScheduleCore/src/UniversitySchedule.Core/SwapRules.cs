@@ -87,7 +87,7 @@ public static class SwapRules
         IReadOnlyList<SwapItem> swaps)
     {
         var wanted = new HashSet<string>(slotNames.Select(x => x.Trim()), StringComparer.Ordinal);
-        return SourceCoursesOnDate(date, courses, config, holidays, swaps).Any(c => wanted.Contains(c.Slot));
+        return SourceCoursesOnDate(date, courses, config, holidays, swaps).Any(c => c.Slot.Split('、', StringSplitOptions.TrimEntries).Any(wanted.Contains));
     }
 
     public static int DayOfWeekNumber(DateOnly date)

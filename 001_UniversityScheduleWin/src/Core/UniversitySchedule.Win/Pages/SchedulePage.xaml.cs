@@ -559,13 +559,14 @@ public sealed partial class SchedulePage : Page
         ToolTipService.SetToolTip(card, tip);
         card.Tapped += async (_, e) => { e.Handled = true; await ShowDetailAsync(course, swatch); };
 
+        var stored = Data.Courses.FirstOrDefault(c => c.Id == course.Id) ?? course; // 卡片上是显示用的副本：编辑、删除对存着的那门课
         var flyout = new MenuFlyout();
         var detailItem = new MenuFlyoutItem { Text = "详情" };
         detailItem.Click += async (_, _) => await ShowDetailAsync(course, swatch);
         var editItem = new MenuFlyoutItem { Text = "编辑" };
-        editItem.Click += async (_, _) => await EditCourseAsync(course);
+        editItem.Click += async (_, _) => await EditCourseAsync(stored);
         var deleteItem = new MenuFlyoutItem { Text = "删除" };
-        deleteItem.Click += async (_, _) => await DeleteCourseAsync(course);
+        deleteItem.Click += async (_, _) => await DeleteCourseAsync(stored);
         flyout.Items.Add(detailItem);
         flyout.Items.Add(editItem);
         flyout.Items.Add(deleteItem);
