@@ -47,7 +47,7 @@ public sealed partial class TimeSlotDialog : ContentDialog
     private void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
     {
         ErrorText.Visibility = Visibility.Collapsed;
-        if (_data.Slots.Count == 0) { Fail(args, "还没有作息表，请先到「设置 → 作息时间」添加节次。"); return; }
+        if (_data.Slots.Count == 0) { Fail(args, "还没有作息表，请先到「课程管理 → 时间表」添加节次。"); return; }
 
         var start = StartSlotBox.SelectedIndex;
         var end = EndSlotBox.SelectedIndex;
