@@ -486,13 +486,7 @@ public static class ReminderMath
         }
 
         if (breakNow) return $"课间还剩{value}";
-        return state.Phase switch
-        {
-            FocusPhase.StartAck => "上课了",
-            FocusPhase.EndAck => "下课了",
-            FocusPhase.EndNext => "下课了",
-            _ => $"还有{value}{suffix}",
-        };
+        return $"还有{value}{suffix}";
     }
 
     static string SecondsText(int seconds)
