@@ -96,7 +96,7 @@ public sealed partial class CourseEditDialog : ContentDialog
 
         var name = NameBox.Text.Trim();
         if (name.Length == 0) { Fail(args, "请填写课程名。"); return; }
-        if (_data.Slots.Count == 0) { Fail(args, "还没有作息表，请先到「设置 → 作息时间」添加节次。"); return; }
+        if (_data.Slots.Count == 0) { Fail(args, "还没有作息表，请先到「课程管理 → 时间表」添加节次。"); return; }
 
         var start = StartSlotBox.SelectedIndex;
         var end = EndSlotBox.SelectedIndex;
