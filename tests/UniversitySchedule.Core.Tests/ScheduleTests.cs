@@ -110,6 +110,13 @@ public class TimetableRuleTests
     }
 
     [Fact]
+    public void TwoDigitPeriodsFindTheirOwnSlots()
+    {
+        var slots = Enumerable.Range(1, 12).Select(n => new SlotItem { Name = $"第{n}节" }).ToList();
+        Assert.Equal((9, 10), ReminderMath.FindSlotRange("第10-11节", slots));
+    }
+
+    [Fact]
     public void WeekBeforeTheSemesterStartIsZero()
     {
         var config = new ScheduleConfig { StartDate = "2026-09-07" };
@@ -137,6 +144,15 @@ public class ScheduleStoreTests(TempHome home)
         Assert.Equal("编译原理", Assert.Single(again.Data.Courses).Name);
         Assert.Equal("小明", again.Data.Settings.NickName);
         Assert.StartsWith(home.Dir, again.FilePath);
+    }
+
+    [Fact]
+    public void SaveThatCannotWriteThrows()
+    {
+        home.Reset();
+        Directory.CreateDirectory(DataPaths.DataFile);
+
+        Assert.ThrowsAny<IOException>(() => new ScheduleStore().Save());
     }
 
     [Fact]

@@ -252,6 +252,7 @@ public sealed class AppData
             if (c.Day is < 1 or > 7)
                 c.Day = 1;
             if (c.WeekStart < 1) c.WeekStart = 1;
+            if (c.WeekStart > Config.TotalWeeks) c.WeekStart = Config.TotalWeeks;
             if (c.WeekEnd < c.WeekStart) c.WeekEnd = c.WeekStart;
             if (c.WeekEnd > Config.TotalWeeks)
                 c.WeekEnd = Config.TotalWeeks;

@@ -50,7 +50,11 @@ public static class ReminderMath
         foreach (var part in parts)
             for (var i = 0; i < part.Length; i++)
                 if (char.IsDigit(part[i]))
-                    nums.Add(part[i] - '0');
+                {
+                    var n = 0;
+                    for (; i < part.Length && char.IsDigit(part[i]); i++) n = n * 10 + part[i] - '0';
+                    nums.Add(n);
+                }
 
         if (nums.Count == 0) return null;
 

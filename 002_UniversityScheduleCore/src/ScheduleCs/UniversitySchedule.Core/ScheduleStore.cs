@@ -45,7 +45,7 @@ public sealed class ScheduleStore
         Data = Defaults.Create();
         Defaults.SeedDemo(Data);
         Data.Settings.OnboardingDone = false;
-        Save();
+        try { Save(); } catch (Exception) { } // 演示数据没写进去也照常启动；用户之后的保存会报错
     }
 
     public void Replace(AppData data)
@@ -67,6 +67,7 @@ public sealed class ScheduleStore
         }
         catch (Exception)
         {
+            throw; // 没写进去就让调用方知道，不能当作已保存
         }
     }
 

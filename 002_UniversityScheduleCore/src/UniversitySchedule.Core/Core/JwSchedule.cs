@@ -175,7 +175,7 @@ public static class MiniHtml
             var sel = ParseSelector(part);
             var next = new List<HNode>();
             foreach (var node in current) Collect(node, sel, next);
-            current = next;
+            current = next.Distinct().ToList(); // 嵌套的祖先会把同一后代收集多次
             if (current.Count == 0) break;
         }
         return current;
@@ -207,7 +207,7 @@ public static class MiniHtml
             {
                 case '.':
                     k = IndexOfAny(s, j + 1, '.', '#', '[');
-                    classes.Add(s[(j + 1)..k].ToLowerInvariant());
+                    classes.Add(s[(j + 1)..k]);
                     j = k;
                     break;
                 case '#':

@@ -157,7 +157,7 @@ public static class UscbCodec
     private static JsonObject? ParseUscb(string? json)
     {
         if (string.IsNullOrWhiteSpace(json)) return null;
-        try { return JsonNode.Parse(json) is JsonObject o && Text(o, "format") == Format ? o : null; }
+        try { return JsonNode.Parse(json) is JsonObject o && string.Equals(Text(o, "format"), Format, StringComparison.OrdinalIgnoreCase) ? o : null; }
         catch (JsonException) { return null; }
     }
 
