@@ -368,6 +368,7 @@ public sealed partial class MainWindow : Window
 
         if (ContentFrame.CurrentSourcePageType != typeof(SchedulePage))
         {
+            Nav.SelectedItem = ScheduleItem;
             Navigate("schedule", EnterFrom.Back);
         }
     }

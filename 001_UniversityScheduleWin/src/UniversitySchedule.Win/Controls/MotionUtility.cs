@@ -13,6 +13,7 @@ internal sealed class Anim
     public System.Threading.CancellationToken Begin()
     {
         _cts?.Cancel();
+        _cts?.Dispose();
         _cts = new System.Threading.CancellationTokenSource();
         return _cts.Token;
     }
@@ -42,13 +43,14 @@ internal static class Motion
     private static Task Frame(System.Threading.CancellationToken ct)
     {
         var tcs = new TaskCompletionSource();
-        ct.Register(() => tcs.TrySetResult());
+        var registration = ct.Register(() => tcs.TrySetResult());
         CompositionTarget.Rendering += OnRender;
         return tcs.Task;
 
         void OnRender(object? sender, object e)
         {
             CompositionTarget.Rendering -= OnRender;
+            registration.Dispose();
             tcs.TrySetResult();
         }
     }

@@ -133,7 +133,7 @@ public sealed partial class HelpPage : Page, ICrumbProvider
             Content = body,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            IsExpanded = query.Length > 0,
+            IsExpanded = false, // 搜索结果较少时由 Rebuild 展开
         };
     }
 

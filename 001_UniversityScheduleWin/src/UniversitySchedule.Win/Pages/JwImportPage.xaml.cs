@@ -286,9 +286,11 @@ public sealed partial class JwImportPage : Page, ICrumbProvider
         UpdateBusy();
         ShowStatus($"正在登录「{school.DisplayName}」…");
 
+        var crawler = GetCrawler(school);
+        _crawler = null; // 这次抓取用完自己释放：抓取中换学校或离开页面都不会释放掉它
+        _crawlerSchoolId = "";
         try
         {
-            var crawler = GetCrawler(school);
             crawler.SetCredentials(user, pass, captcha);
 
             var loginError = await crawler.LoginAsync();
@@ -326,6 +328,7 @@ public sealed partial class JwImportPage : Page, ICrumbProvider
         finally
         {
             _busy = false;
+            crawler.Dispose();
             UpdateBusy();
             await LoadCaptchaAsync(); // 换一张新的，旧的可能已经过期
         }
@@ -410,6 +413,8 @@ public sealed partial class JwImportPage : Page, ICrumbProvider
             var (ok, message) = JwStore.ImportConfig(text);
 
             LoadSchools();
+            DisposeCrawler(); // 选中的学校或它的配置可能变了，会话和验证码都要重来
+            _ = LoadCaptchaAsync();
             if (ok) ShowNote(message);
             else ShowError(message);
         }

@@ -94,8 +94,16 @@ namespace UniversitySchedule.Win.Pages
                 File.Copy(file.Path, DataPaths.AvatarFile, overwrite: true);
                 RefreshAvatar();
             }
-            catch
+            catch (Exception ex)
             {
+                await new ContentDialog
+                {
+                    XamlRoot = this.XamlRoot,
+                    RequestedTheme = this.ActualTheme,
+                    Title = "更换头像失败",
+                    Content = ex.Message,
+                    CloseButtonText = "知道了"
+                }.ShowAsync();
             }
         }
 

@@ -14,7 +14,6 @@ public sealed partial class AppearancePage : Page, ICrumbProvider
     public AppearancePage()
     {
         InitializeComponent();
-        AppState.DataChanged += OnAppDataChanged;
     }
 
     private AppSettings Settings => AppState.Data.Settings;
@@ -23,6 +22,7 @@ public sealed partial class AppearancePage : Page, ICrumbProvider
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
+        AppState.DataChanged += OnAppDataChanged;
         _loading = true;
         try
         {
@@ -54,6 +54,8 @@ public sealed partial class AppearancePage : Page, ICrumbProvider
         "dark" => 2,
         _ => 0,
     };
+
+    private void OnUnloaded(object sender, RoutedEventArgs e) => AppState.DataChanged -= OnAppDataChanged;
 
     private void OnAppDataChanged() => SyncTheme();
 
