@@ -228,7 +228,7 @@ public sealed class AppData
         if (Reminder.Mode is not ("off" or "normal" or "focus"))
             Reminder.Mode = "normal";
         Reminder.AdvanceMinutes ??= new List<int> { 20, 0 };
-        Reminder.FocusAdvanceMinutes = Math.Clamp(Reminder.FocusAdvanceMinutes, 0, 120);
+        Reminder.FocusAdvanceMinutes = Math.Clamp(Reminder.FocusAdvanceMinutes, 0, ReminderMath.FocusAdvanceCap);
 
         foreach (var h in Holidays)
         {

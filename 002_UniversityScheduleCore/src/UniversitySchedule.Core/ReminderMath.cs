@@ -517,9 +517,9 @@ public static class ReminderMath
     public static string MinutesText(int minutes)
     {
         var value = Math.Max(0, minutes);
-        if (value < BackToBackMaxGapMinutes) return $"{value}分钟";
-        var hours = value / BackToBackMaxGapMinutes;
-        var remain = value % BackToBackMaxGapMinutes;
+        if (value < 60) return $"{value}分钟";
+        var hours = value / 60;
+        var remain = value % 60;
         return remain > 0 ? $"{hours}小时{remain}分钟" : $"{hours}小时";
     }
 }

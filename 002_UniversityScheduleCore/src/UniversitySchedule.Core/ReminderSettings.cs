@@ -19,8 +19,8 @@ public sealed class ReminderSettings
     public string WidgetSide { get; set; } = "left";
     public string LastMode { get; set; } = "normal";
     public string WidgetStyle { get; set; } = "classic";
-    public int BriefAdvanceMinutes { get; set; } = 60;
-    public int BriefGapMinutes { get; set; } = 30;
+    public int BriefAdvanceMinutes { get; set; } = DailyBriefMath.AdvanceDefault;
+    public int BriefGapMinutes { get; set; } = DailyBriefMath.GapDefault;
     public bool DailyBrief { get; set; } = false;
     public bool WidgetCloseHintDismissed { get; set; } = false;
 
@@ -33,7 +33,7 @@ public sealed class ReminderSettings
     {
         get
         {
-            var list = AdvanceMinutes.Where(x => x >= 0).Select(x => Math.Min(x, 240)).Distinct().OrderBy(x => x).ToList();
+            var list = AdvanceMinutes.Where(x => x >= 0).Select(x => Math.Min(x, ReminderMath.AdvanceMax)).Distinct().OrderBy(x => x).ToList();
             return list.Count > 0 ? list : new List<int> { 0 };
         }
     }

@@ -55,6 +55,6 @@ public sealed class ClassEvent
         if (SlotStartIndex < 0 || other.SlotStartIndex < 0) return false;
         if (other.SlotStartIndex != SlotEndIndex + 1) return false;
         var gap = other.StartDateTime - EndDateTime;
-        return gap >= TimeSpan.Zero && gap <= TimeSpan.FromMinutes(60);
+        return gap >= TimeSpan.Zero && gap <= TimeSpan.FromMinutes(ReminderMath.BackToBackMaxGapMinutes);
     }
 }

@@ -146,7 +146,7 @@ public static class JwSync
 
         // 学期周数不够课里的最大周就抬一下（不会把 30 周的改成 20）。
         var maxWeek = courses.Count == 0 ? 0 : courses.Max(c => c.WeekEnd);
-        var totalWeeks = Math.Clamp(maxWeek, 1, 52);
+        var totalWeeks = Math.Clamp(maxWeek, 1, ScheduleConfig.TotalWeeksMax);
         if (totalWeeks > data.Config.TotalWeeks)
         {
             data.Config.TotalWeeks = totalWeeks;

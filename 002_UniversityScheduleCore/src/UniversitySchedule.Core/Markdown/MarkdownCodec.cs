@@ -103,7 +103,7 @@ public static class MarkdownCodec
     {
         if (cells.Count < 4) return;
         if (int.TryParse(cells[0], out var weeks))
-            cfg.TotalWeeks = Math.Clamp(weeks, 1, 52);
+            cfg.TotalWeeks = Math.Clamp(weeks, 1, ScheduleConfig.TotalWeeksMax);
         else
             errors.Add($"第 {lineNo} 行：周数「{cells[0]}」不是数字");
         if (WeekMath.TryParseDate(cells[1], out _))
