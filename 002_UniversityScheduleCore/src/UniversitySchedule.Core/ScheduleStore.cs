@@ -56,19 +56,12 @@ public sealed class ScheduleStore
 
     public void Save()
     {
-        try
-        {
-            Directory.CreateDirectory(DataPaths.Root);
-            Data.Normalize();
-            var json = JsonSerializer.Serialize(Data, JsonOptions);
-            var tmp = DataPaths.DataFile + ".tmp";
-            File.WriteAllText(tmp, json, new System.Text.UTF8Encoding(false));
-            File.Move(tmp, DataPaths.DataFile, overwrite: true);
-        }
-        catch (Exception)
-        {
-            throw; // 没写进去就让调用方知道，不能当作已保存
-        }
+        Directory.CreateDirectory(DataPaths.Root);
+        Data.Normalize();
+        var json = JsonSerializer.Serialize(Data, JsonOptions);
+        var tmp = DataPaths.DataFile + ".tmp";
+        File.WriteAllText(tmp, json, new System.Text.UTF8Encoding(false));
+        File.Move(tmp, DataPaths.DataFile, overwrite: true);
     }
 
     public void Reset()

@@ -68,13 +68,12 @@ public static class SwapRules
         }
         if (result.Count > 0) return result;
 
-        var sourceArr = HolidayRules.ColumnSourceDates(new[] { date }, holidays);
-        DateOnly? sourceDate2 = sourceArr[0];
-        if (!sourceDate2.HasValue) return new List<Course>();
+        var columnSource = HolidayRules.ColumnSourceDates(new[] { date }, holidays)[0];
+        if (!columnSource.HasValue) return new List<Course>();
 
-        var week = WeekMath.WeekOfDate(config, sourceDate2.Value);
+        var week = WeekMath.WeekOfDate(config, columnSource.Value);
         if (week < 1 || week > config.TotalWeeks) return new List<Course>();
-        var dow = DayOfWeekNumber(sourceDate2.Value);
+        var dow = DayOfWeekNumber(columnSource.Value);
         return courses.Where(c => c.Room != "-" && c.Day == dow && c.WeekStart <= week && week <= c.WeekEnd).ToList();
     }
 

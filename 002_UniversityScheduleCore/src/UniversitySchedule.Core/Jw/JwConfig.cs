@@ -30,13 +30,13 @@ public sealed class JwSchool
         ?? Steps.FirstOrDefault();
 
     /// <summary>考试是可选的，配置里没有考试页地址就算没有。</summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool HasExam => !string.IsNullOrWhiteSpace(Exam.Url);
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Id : Name;
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Origin { get; set; } = "builtin"; // "builtin" | "external"
 
     /// <summary>读进来的适配文件不一定齐全；这里补上默认值，后面的流程就能少做空判断。</summary>

@@ -27,14 +27,7 @@ public static class JwStore
         }
     }
 
-    public static string BuiltinDir
-    {
-        get
-        {
-            var exe = Path.Combine(AppContext.BaseDirectory, "Assets", DirName);
-            return exe;
-        }
-    }
+    public static string BuiltinDir => Path.Combine(AppContext.BaseDirectory, "Assets", DirName);
 
     public static string RawFile => Path.Combine(DataPaths.Root, "jw_last_raw.html");
 
