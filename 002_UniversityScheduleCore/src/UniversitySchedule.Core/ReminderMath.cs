@@ -96,7 +96,7 @@ public static class ReminderMath
             if (holidays.Count > 0)
             {
                 var mk = HolidayRules.MakeupOn(holidays, date);
-                if (mk.HasValue && SchoolDate.TryParse(mk.Value.Item2.SourceDate, out var src))
+                if (mk.HasValue && SchoolDate.TryParse(mk.Value.Makeup.SourceDate, out var src))
                     effectiveDate = src;
                 else if (HolidayRules.HolidayOn(holidays, date) != null)
                     continue;
