@@ -514,7 +514,7 @@ namespace UniversitySchedule.Win
 
         private void CommitSemester()
         {
-            var weeks = int.TryParse(WeeksBox.Text.Trim(), out var w) ? Math.Clamp(w, 1, 52) : Data.Config.TotalWeeks;
+            var weeks = int.TryParse(WeeksBox.Text.Trim(), out var w) ? Math.Clamp(w, 1, ScheduleConfig.TotalWeeksMax) : Data.Config.TotalWeeks;
             Data.Config.TotalWeeks = weeks;
             Data.Config.StartDate = PickedStartDate().ToString("yyyy-MM-dd");
             Data.Config.School = SchoolBox.Text.Trim();

@@ -292,7 +292,7 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
     {
         AdvanceList.Children.Clear();
         var selected = Reminder.AdvanceMinutes.Where(x => x >= 0)
-            .Select(x => System.Math.Min(x, 240)).Distinct().OrderBy(x => x).ToList();
+            .Select(x => System.Math.Min(x, ReminderMath.AdvanceMax)).Distinct().OrderBy(x => x).ToList();
         var rows = AdvancePresets.Concat(selected.Where(x => !AdvancePresets.Contains(x)))
             .Distinct().OrderBy(x => x).ToList();
         for (var i = 0; i < rows.Count; i++)
@@ -308,7 +308,7 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
     private void ToggleAdvance(int minutes)
     {
         var cur = Reminder.AdvanceMinutes.Where(x => x >= 0)
-            .Select(x => System.Math.Min(x, 240)).Distinct().ToList();
+            .Select(x => System.Math.Min(x, ReminderMath.AdvanceMax)).Distinct().ToList();
         if (cur.Contains(minutes)) { if (cur.Count <= 1) return; cur.Remove(minutes); }
         else cur.Add(minutes);
         Reminder.AdvanceMinutes = cur.OrderBy(x => x).ToList();
@@ -319,9 +319,9 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
 
     private async void OnAddAdvance(object sender, RoutedEventArgs e)
     {
-        if (await AskMinutesAsync("自定义时间", 240) is not { } v) return;
+        if (await AskMinutesAsync("自定义时间", ReminderMath.AdvanceMax) is not { } v) return;
         var cur = Reminder.AdvanceMinutes.Where(x => x >= 0)
-            .Select(x => System.Math.Min(x, 240)).ToList();
+            .Select(x => System.Math.Min(x, ReminderMath.AdvanceMax)).ToList();
         if (!cur.Contains(v)) cur.Add(v);
         Reminder.AdvanceMinutes = cur.Distinct().OrderBy(x => x).ToList();
         AppState.Save();
@@ -332,7 +332,7 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
     private void BuildFocusAdvanceList()
     {
         FocusAdvanceList.Children.Clear();
-        var val = System.Math.Clamp(Reminder.FocusAdvanceMinutes, 0, 120);
+        var val = System.Math.Clamp(Reminder.FocusAdvanceMinutes, 0, ReminderMath.FocusAdvanceCap);
         var rows = AdvancePresets.Contains(val) ? AdvancePresets.ToList()
             : AdvancePresets.Append(val).OrderBy(x => x).ToList();
         for (var i = 0; i < rows.Count; i++)
@@ -346,7 +346,7 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
 
     private void SetFocusAdvance(int minutes)
     {
-        Reminder.FocusAdvanceMinutes = System.Math.Clamp(minutes, 0, 120);
+        Reminder.FocusAdvanceMinutes = System.Math.Clamp(minutes, 0, ReminderMath.FocusAdvanceCap);
         AppState.Save();
         BuildFocusAdvanceList();
         App.Scheduler?.RefreshNow();
@@ -354,7 +354,7 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
 
     private async void OnAddFocusAdvance(object sender, RoutedEventArgs e)
     {
-        if (await AskMinutesAsync("自定义时长", 120) is { } v) SetFocusAdvance(v);
+        if (await AskMinutesAsync("自定义时长", ReminderMath.FocusAdvanceCap) is { } v) SetFocusAdvance(v);
     }
 
     // 日程播报
@@ -369,8 +369,8 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
 
     private void BuildBriefBoxes()
     {
-        BuildMinutesBox(BriefAdvanceBox, Reminder.BriefAdvanceMinutes, 15, 120);
-        BuildMinutesBox(BriefGapBox, Reminder.BriefGapMinutes, 0, 240);
+        BuildMinutesBox(BriefAdvanceBox, Reminder.BriefAdvanceMinutes, DailyBriefMath.AdvanceMin, DailyBriefMath.AdvanceMax);
+        BuildMinutesBox(BriefGapBox, Reminder.BriefGapMinutes, DailyBriefMath.GapMin, DailyBriefMath.GapMax);
     }
 
     private static void BuildMinutesBox(ComboBox box, int current, int min, int max)
@@ -397,15 +397,15 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
         if (_loading) return;
         if (BriefAdvanceBox.SelectedItem is ComboBoxItem { Tag: int preset })
         {
-            Reminder.BriefAdvanceMinutes = System.Math.Clamp(preset, 15, 120);
+            Reminder.BriefAdvanceMinutes = System.Math.Clamp(preset, DailyBriefMath.AdvanceMin, DailyBriefMath.AdvanceMax);
             CommitBrief();
             DropStaleCustomItem(BriefAdvanceBox);
             return;
         }
         // 用户选了“自定义…”：AskMinutesAsync 返回 null=取消，数值=输入
-        var value = await AskMinutesAsync("播报提前量", 120, Reminder.BriefAdvanceMinutes);
+        var value = await AskMinutesAsync("播报提前量", DailyBriefMath.AdvanceMax, Reminder.BriefAdvanceMinutes);
         _loading = true;
-        if (value is { } v) Reminder.BriefAdvanceMinutes = System.Math.Clamp(v, 15, 120);
+        if (value is { } v) Reminder.BriefAdvanceMinutes = System.Math.Clamp(v, DailyBriefMath.AdvanceMin, DailyBriefMath.AdvanceMax);
         BuildBriefBoxes();
         _loading = false;
         if (value is not null) CommitBrief();
@@ -416,14 +416,14 @@ public sealed partial class NotificationPage : Page, ICrumbProvider
         if (_loading) return;
         if (BriefGapBox.SelectedItem is ComboBoxItem { Tag: int preset })
         {
-            Reminder.BriefGapMinutes = System.Math.Clamp(preset, 0, 240);
+            Reminder.BriefGapMinutes = System.Math.Clamp(preset, DailyBriefMath.GapMin, DailyBriefMath.GapMax);
             CommitBrief();
             DropStaleCustomItem(BriefGapBox);
             return;
         }
-        var value = await AskMinutesAsync("间隔容忍", 240, Reminder.BriefGapMinutes);
+        var value = await AskMinutesAsync("间隔容忍", DailyBriefMath.GapMax, Reminder.BriefGapMinutes);
         _loading = true;
-        if (value is { } v) Reminder.BriefGapMinutes = System.Math.Clamp(v, 0, 240);
+        if (value is { } v) Reminder.BriefGapMinutes = System.Math.Clamp(v, DailyBriefMath.GapMin, DailyBriefMath.GapMax);
         BuildBriefBoxes();
         _loading = false;
         if (value is not null) CommitBrief();

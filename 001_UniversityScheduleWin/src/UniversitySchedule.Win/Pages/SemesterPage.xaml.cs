@@ -37,7 +37,7 @@ public sealed partial class SemesterPage : Page, ICrumbProvider
         cfg.StartDate = DateOnly.FromDateTime(date).ToString("yyyy-MM-dd");
         var weeks = TotalWeeksBox.Value;
         cfg.TotalWeeks = double.IsNaN(weeks) ? cfg.TotalWeeks : (int)Math.Round(weeks);
-        cfg.TotalWeeks = Math.Clamp(cfg.TotalWeeks, 1, 52);
+        cfg.TotalWeeks = Math.Clamp(cfg.TotalWeeks, 1, ScheduleConfig.TotalWeeksMax);
         cfg.School = SchoolBox.Text.Trim();
         AppState.Save();
         SemesterHint.Text = $"已保存 · {cfg.TotalWeeks} 周 · {WeekMath.SemesterRange(cfg)}";

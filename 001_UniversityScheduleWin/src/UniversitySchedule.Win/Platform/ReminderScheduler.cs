@@ -129,7 +129,7 @@ public sealed class ReminderScheduler : IDisposable
         foreach (var plan in DailyBriefMath.Plans(events, reminder, todayDate))
         {
             if (plan.TriggerAt > now) continue;              // 触发点还没到
-            if (now - plan.TriggerAt > TimeSpan.FromMinutes(30)) continue; // 太久之前（启动恢复等）就算了
+            if (now - plan.TriggerAt > TimeSpan.FromMinutes(DailyBriefMath.CatchupMinutes)) continue; // 太久之前（启动恢复等）就算了
             if (string.Equals(reminder.LastBriefMark, plan.Mark, StringComparison.Ordinal)) continue; // 全天唯一
             var briefKey = "brief|" + plan.Mark;
             if (!_fired.Add(briefKey)) continue;
@@ -180,7 +180,7 @@ public sealed class ReminderScheduler : IDisposable
 
     private void RunFocus(ReminderSettings reminder, List<ClassEvent> events, DateTime now)
     {
-        int advance = Math.Clamp(reminder.FocusAdvanceMinutes, 0, 120);
+        int advance = Math.Clamp(reminder.FocusAdvanceMinutes, 0, ReminderMath.FocusAdvanceCap);
         bool countdownOn = reminder.FocusBreakCountdown;
 
         var working = countdownOn ? ReminderMath.SplitEventsAtGaps(events, AppState.Data.Slots) : events;
