@@ -74,7 +74,7 @@ public partial class App : Application
         AppTheme.Apply();
         ShellIdentity.Ensure();
         var launchArgs = System.Environment.GetCommandLineArgs();
-        bool testDataOpen = launchArgs.Any(a => a.StartsWith("--page", StringComparison.OrdinalIgnoreCase));
+        bool pageRequested = launchArgs.Any(a => a.StartsWith("--page", StringComparison.OrdinalIgnoreCase));
         var onboardArg = launchArgs.FirstOrDefault(a => a.StartsWith("--onboarding-step", StringComparison.OrdinalIgnoreCase));
         if (onboardArg is not null)
         {
@@ -82,7 +82,7 @@ public partial class App : Application
             RegisterOnboarding(new OnboardingWindow(step));
             Onboarding!.Activate();
         }
-        else if (!Store.Data.Settings.OnboardingDone && !testDataOpen)
+        else if (!Store.Data.Settings.OnboardingDone && !pageRequested)
         {
             RegisterOnboarding(new OnboardingWindow());
             Onboarding!.Activate();

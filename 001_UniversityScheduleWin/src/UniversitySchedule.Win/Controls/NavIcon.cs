@@ -74,8 +74,7 @@ public static class NavIcon
     /// к 1.00 (последние 35%).</summary>
     private static void PlayMenuPress(PathIcon icon)
     {
-        Transform? t = icon.RenderTransform;
-        ScaleTransform? scale = t as ScaleTransform;
+        var scale = icon.RenderTransform as ScaleTransform;
         if (scale is null)
         {
             scale = new ScaleTransform { CenterX = 12, CenterY = 12 };

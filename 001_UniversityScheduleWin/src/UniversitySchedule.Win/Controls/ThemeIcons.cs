@@ -11,11 +11,7 @@ namespace UniversitySchedule.Win.Controls;
 /// </summary>
 public static class ThemeIcons
 {
-    private const double D24 = 24.0;
-
     // ---------- чертёж ---------------------------------------------------
-    private const double Box = 24.0;
-
     private const double K = 1.0;
 
     private const double CellW = 6.5;
@@ -26,7 +22,7 @@ public static class ThemeIcons
     // ---------- сиквенсы -------------------------------------------------
 
     /// <summary>Один темп на все движущиеся тела темы.</summary>
-    private static readonly Anim P = new(1.0);
+    private static readonly Anim Progress = new(1.0);
 
     private const int ArcSteps = 48;
 
@@ -44,7 +40,7 @@ public static class ThemeIcons
         var icon = new PathIcon { Width = 24, Height = 24 };
         _host = icon;
         _from = _to = initial;
-        P.OnChange = Draw;
+        Progress.OnChange = Draw;
         Draw();
         return icon;
     }
@@ -67,9 +63,9 @@ public static class ThemeIcons
         _from = _to;
         _to = next;
         _playing = true;
-        var gen = P.Begin();
-        P.Set(0);
-        Motion.Run(P, 1, 1000, gen);
+        var gen = Progress.Begin();
+        Progress.Set(0);
+        Motion.Run(Progress, 1, 1000, gen);
     }
 
     /// <summary>Мгновенная остановка на конечном кадре.</summary>
@@ -77,14 +73,14 @@ public static class ThemeIcons
     {
         _from = _to = v;
         _playing = false;
-        P.Set(1);
+        Progress.Set(1);
     }
 
     private static void Draw()
     {
         if (_host is null)
             return;
-        double ms = P.Value * 1000.0;
+        double ms = Progress.Value * 1000.0;
         _host.Data = !_playing || ms >= 1000 || _from == _to ? Static(_to) : Edge(_from, _to, ms);
     }
 
@@ -95,7 +91,7 @@ public static class ThemeIcons
     /// <summary>Статичные начертания каждого вида.</summary>
     private static Geometry Static(ThemeVis v)
     {
-        var b = new B();
+        var b = new GeometryBuilder();
         switch (v)
         {
             case ThemeVis.Light: // солнце: 8 лучей + круг
@@ -124,54 +120,54 @@ public static class ThemeIcons
     /// задержке, длительности и кривой.</summary>
     private static Geometry Edge(ThemeVis from, ThemeVis to, double ms)
     {
-        var b = new B();
+        var b = new GeometryBuilder();
         switch (from, to)
         {
             case (ThemeVis.Light, ThemeVis.Dark): // из СВЕТЛОГО: лучи уходят, диск становится луной
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, 1 - Ph(ms, i * 28.571, 300, EaseStd));
-                double tn = Ph(ms, 500, 500, EaseOutCubic);
+                    Rays(b, i, 1 - Phase(ms, i * 28.571, 300, EaseStd));
+                double tn = Phase(ms, 500, 500, EaseOutCubic);
                 Moon(b, 9 * (0.7222 + 0.2778 * tn), 16.5 + 9 * (1 - tn), 7.5 - 9 * (1 - tn), 5.4);
                 break;
 
             case (ThemeVis.Dark, ThemeVis.DarkA): // из ТЁМНОГО в ТЁМНЫЙ-А: «А» пишется
                 Moon(b, 9, 16.5, 7.5, 5.4);
                 for (int i = 0; i < 3; i++)
-                    b.Add(GrowPart(MoonPiece[i], Write[i], Ph(ms, WriteDelay[i], WriteDur[i], EaseOutCubic)));
+                    b.Add(GrowPart(MoonPiece[i], Write[i], Phase(ms, WriteDelay[i], WriteDur[i], EaseOutCubic)));
                 break;
 
             case (ThemeVis.DarkA, ThemeVis.Light):
-                double tm = Ph(ms, 0, 500, EaseInOut), ta = Ph(ms, 500, 500, EaseOutCubic);
+                double tm = Phase(ms, 0, 500, EaseInOut), ta = Phase(ms, 500, 500, EaseOutCubic);
                 double sm = 1 - 0.2778 * ta;
                 Moon(b, 9 * sm, 16.5 + 9 * tm, 7.5 - 9 * tm, 5.4);
                 b.Add(Shift(AOut, 0, 0, ta > 0 ? sm : 1));
                 b.Sub(Shift(AHole, 0, 0, ta > 0 ? sm : 1));
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, Ph(ms, 700 - i * 28.571, 200, EaseStd));
+                    Rays(b, i, Phase(ms, 700 - i * 28.571, 200, EaseStd));
                 break;
 
             case (ThemeVis.DarkA, ThemeVis.LightA):
-                double tm7 = Ph(ms, 0, 500, EaseInOut), ta7 = Ph(ms, 500, 500, EaseOutCubic);
+                double tm7 = Phase(ms, 0, 500, EaseInOut), ta7 = Phase(ms, 500, 500, EaseOutCubic);
                 double sm7 = 1 - 0.2778 * ta7;
                 Moon(b, 9 * sm7, 16.5 + 9 * tm7, 7.5 - 9 * tm7, 5.4);
                 b.Add(Shift(AOut, 0, 0, ta7 > 0 ? sm7 : 1));
                 b.Sub(Shift(AHole, 0, 0, ta7 > 0 ? sm7 : 1));
                 Carve(b, ms);
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, Ph(ms, 700 - i * 28.571, 200, EaseStd));
+                    Rays(b, i, Phase(ms, 700 - i * 28.571, 200, EaseStd));
                 break;
 
             case (ThemeVis.Dark, ThemeVis.LightA):
-                double tm2 = Ph(ms, 0, 500, EaseInOut), ta2 = Ph(ms, 500, 500, EaseOutCubic);
+                double tm2 = Phase(ms, 0, 500, EaseInOut), ta2 = Phase(ms, 500, 500, EaseOutCubic);
                 double sm2 = 1 - 0.2778 * ta2;
                 Moon(b, 9 * sm2, 16.5 + 9 * tm2, 7.5 - 9 * tm2, 5.4);
                 Carve(b, ms);
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, Ph(ms, 700 - i * 28.571, 200, EaseStd));
+                    Rays(b, i, Phase(ms, 700 - i * 28.571, 200, EaseStd));
                 break;
 
             case (ThemeVis.LightA, ThemeVis.DarkA): // из СВЕТЛОГО-А: «А» стирается, солнце становится луной
-                double tm3 = Ph(ms, 500, 500, EaseInOut), ta3 = Ph(ms, 0, 500, EaseOutCubic);
+                double tm3 = Phase(ms, 500, 500, EaseInOut), ta3 = Phase(ms, 0, 500, EaseOutCubic);
                 double sm3 = 1 - 0.2778 * (1 - ta3);
                 Moon(b, 9 * sm3, 16.5 + 9 * (1 - tm3), 7.5 - 9 * (1 - tm3), 5.4);
                 if (ms >= 500)
@@ -181,7 +177,7 @@ public static class ThemeIcons
                 }
                 Uncarve(b, ms);
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, 1 - Ph(ms, 100 + i * 28.571, 200, EaseRayIn));
+                    Rays(b, i, 1 - Phase(ms, 100 + i * 28.571, 200, EaseRayIn));
                 break;
 
             case (ThemeVis.Light, ThemeVis.LightA): // из СВЕТЛОГО в СВЕТЛЫЙ-А
@@ -196,7 +192,7 @@ public static class ThemeIcons
                 for (int i = 0; i < 3; i++)
                 {
                     var ease = i == 2 ? EaseCross : EaseOutCubic;
-                    b.Sub(RemainPart(SunPiece[i], Erase[i], Ph(ms, EraseDelay[i], EraseDur[i], ease)));
+                    b.Sub(RemainPart(SunPiece[i], Erase[i], Phase(ms, EraseDelay[i], EraseDur[i], ease)));
                 }
                 break;
 
@@ -208,12 +204,12 @@ public static class ThemeIcons
                 {
                     int i = rev[k];
                     var ease = k == 0 ? EaseCross : EaseOutCubic;
-                    b.Add(RemainPart(MoonPiece[i], WriteBack[i], Ph(ms, r1[k], r2[k], ease)));
+                    b.Add(RemainPart(MoonPiece[i], WriteBack[i], Phase(ms, r1[k], r2[k], ease)));
                 }
                 break;
 
             case (ThemeVis.Light, ThemeVis.DarkA): // из СВЕТЛОГО в ТЁМНЫЙ-А
-                double tm5 = Ph(ms, 500, 500, EaseInOut), ta5 = Ph(ms, 0, 500, EaseOutCubic);
+                double tm5 = Phase(ms, 500, 500, EaseInOut), ta5 = Phase(ms, 0, 500, EaseOutCubic);
                 double sm5 = 1 - 0.2778 * (1 - ta5);
                 Moon(b, 9 * sm5, 16.5 + 9 * (1 - tm5), 7.5 - 9 * (1 - tm5), 5.4);
                 if (ms >= 500)
@@ -222,24 +218,24 @@ public static class ThemeIcons
                     b.Sub(AHole);
                 }
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, 1 - Ph(ms, 100 + i * 28.571, 200, EaseRayIn));
+                    Rays(b, i, 1 - Phase(ms, 100 + i * 28.571, 200, EaseRayIn));
                 break;
 
             case (ThemeVis.LightA, ThemeVis.Dark):
-                double tm6 = Ph(ms, 500, 500, EaseInOut), ta6 = Ph(ms, 0, 500, EaseOutCubic);
+                double tm6 = Phase(ms, 500, 500, EaseInOut), ta6 = Phase(ms, 0, 500, EaseOutCubic);
                 double sm6 = 1 - 0.2778 * (1 - ta6);
                 Moon(b, 9 * sm6, 16.5 + 9 * (1 - tm6), 7.5 - 9 * (1 - tm6), 5.4);
                 Uncarve(b, ms);
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, 1 - Ph(ms, 100 + i * 28.571, 200, EaseRayIn));
+                    Rays(b, i, 1 - Phase(ms, 100 + i * 28.571, 200, EaseRayIn));
                 break;
 
             case (ThemeVis.Dark, ThemeVis.Light):
-                double a7 = Ph(ms, 0, 500, EaseInOut);
-                Moon(b, 9 * (1 - 0.2778 * Ph(ms, 500, 500, EaseOutCubic)),
+                double a7 = Phase(ms, 0, 500, EaseInOut);
+                Moon(b, 9 * (1 - 0.2778 * Phase(ms, 500, 500, EaseOutCubic)),
                     16.5 + 9 * a7, 7.5 - 9 * a7, 5.4);
                 for (int i = 0; i < 8; i++)
-                    Rays(b, i, Ph(ms, 700 - i * 28.571, 200, EaseStd));
+                    Rays(b, i, Phase(ms, 700 - i * 28.571, 200, EaseStd));
                 break;
 
             default:
@@ -248,21 +244,21 @@ public static class ThemeIcons
         return b.Build();
     }
 
-    private static void Carve(B b, double ms)
+    private static void Carve(GeometryBuilder b, double ms)
     {
         for (int i = 0; i < 3; i++)
-            b.Sub(GrowPart(SunPiece[i], Carve0[i], Ph(ms, CarveDelay[i], CarveDur[i], EaseOutCubic)));
+            b.Sub(GrowPart(SunPiece[i], CarveStrokes[i], Phase(ms, CarveDelay[i], CarveDur[i], EaseOutCubic)));
     }
 
-    private static void Uncarve(B b, double ms)
+    private static void Uncarve(GeometryBuilder b, double ms)
     {
         for (int i = 0; i < 3; i++)
-            b.Sub(GrowPart(SunPiece[i], Carve0[i], 1 - Ph(ms, UncarveDelay[i], UncarveDur[i], EaseInCubic)));
+            b.Sub(GrowPart(SunPiece[i], CarveStrokes[i], 1 - Phase(ms, UncarveDelay[i], UncarveDur[i], EaseInCubic)));
     }
 
     /// <summary>Часть штриха длиной p×полная: тело, срезанное полуплоскостью
     /// поперёк оси штриха.</summary>
-    private static List<Point>? GrowPart(List<Point> piece, St stroke, double p)
+    private static List<Point>? GrowPart(List<Point> piece, Stroke stroke, double p)
     {
         if (p <= 0.001)
             return null;
@@ -276,7 +272,7 @@ public static class ThemeIcons
     }
 
     /// <summary>Остаток штриха после среза на p×полная вдоль оси штриха.</summary>
-    private static List<Point>? RemainPart(List<Point> piece, St stroke, double p)
+    private static List<Point>? RemainPart(List<Point> piece, Stroke stroke, double p)
     {
         if (p >= 1)
             return null;
@@ -289,7 +285,7 @@ public static class ThemeIcons
         return HalfPlane(piece, stroke.X1, stroke.Y1, ux, uy, s0 + (s1 - s0) * p, false);
     }
 
-    private static (double Lo, double Hi) Span(List<Point> piece, St s)
+    private static (double Lo, double Hi) Span(List<Point> piece, Stroke s)
     {
         var (ux, uy) = Unit(s);
         double lo = double.MaxValue, hi = double.MinValue;
@@ -302,7 +298,7 @@ public static class ThemeIcons
         return (lo, hi);
     }
 
-    private static (double X, double Y) Unit(St s)
+    private static (double X, double Y) Unit(Stroke s)
     {
         double dx = s.X2 - s.X1, dy = s.Y2 - s.Y1;
         double l = Math.Max(Math.Sqrt(dx * dx + dy * dy), 1e-6);
@@ -336,14 +332,14 @@ public static class ThemeIcons
     }
 
     /// <summary>Все 8 лучей в масштабе s.</summary>
-    private static void Rays(B b, double s)
+    private static void Rays(GeometryBuilder b, double s)
     {
         for (int i = 0; i < 8; i++)
             Rays(b, i, s);
     }
 
     /// <summary>Луч i — капсула от r8.5 до r10 толщины 2, всё в масштабе s.</summary>
-    private static void Rays(B b, int i, double s)
+    private static void Rays(GeometryBuilder b, int i, double s)
     {
         if (s <= 0.01)
             return;
@@ -353,7 +349,7 @@ public static class ThemeIcons
     }
 
     /// <summary>Диск радиуса diskR в центре холста минус круг выреза (ncx, ncy, nr).</summary>
-    private static void Moon(B b, double diskR, double ncx, double ncy, double nr)
+    private static void Moon(GeometryBuilder b, double diskR, double ncx, double ncy, double nr)
     {
         if (diskR <= 0.02 || nr <= 0.02)
             return;
@@ -377,7 +373,7 @@ public static class ThemeIcons
     // ---------- фигуры (24-единичное пространство) -------------------------
 
     /// <summary>Оси штрихов «А» на луне: левая нога, правая нога, перекладина.</summary>
-    private static readonly St[] Write =
+    private static readonly Stroke[] Write =
     [
         new(16.6, 4.6, 14.6, 10.5),
         new(16.4, 4.6, 18.4, 10.5),
@@ -386,10 +382,10 @@ public static class ThemeIcons
     private static readonly double[] WriteDelay = [0, 340, 680];
     private static readonly double[] WriteDur = [300, 300, 320];
 
-    private static readonly St[] WriteBack =
-        Write.Select(s => new St(s.X2, s.Y2, s.X1, s.Y1)).ToArray();
+    private static readonly Stroke[] WriteBack =
+        Write.Select(s => new Stroke(s.X2, s.Y2, s.X1, s.Y1)).ToArray();
 
-    private static readonly St[] Erase =
+    private static readonly Stroke[] Erase =
     [
         new(10.1, 15.35, 11.75, 9.05),
         new(13.9, 15.35, 12.25, 9.05),
@@ -399,7 +395,7 @@ public static class ThemeIcons
     private static readonly double[] EraseDur = [300, 300, 320];
 
     /// <summary>Оси штрихов «А», вырезаемого в солнце.</summary>
-    private static readonly St[] Carve0 =
+    private static readonly Stroke[] CarveStrokes =
     [
         new(11.75, 8.9, 10.1, 15.35),
         new(12.25, 8.9, 13.9, 15.35),
@@ -459,7 +455,7 @@ public static class ThemeIcons
     }
 
     // ---------- геометрия -------------------------------------------------
-    private readonly record struct St(double X1, double Y1, double X2, double Y2);
+    private readonly record struct Stroke(double X1, double Y1, double X2, double Y2);
 
     /// <summary>Капсула вокруг отрезка ab толщины w как выпуклый полигон.</summary>
     private static List<Point> Capsule(Point a, Point b, double w)
@@ -537,26 +533,26 @@ public static class ThemeIcons
         return a < 0 ? a + 2 * Math.PI : a;
     }
 
-    private static double Ph(double ms, double delay, double dur, Func<double, double> ease) =>
+    private static double Phase(double ms, double delay, double dur, Func<double, double> ease) =>
         ease(Math.Clamp((ms - delay) / dur, 0, 1));
 
     /// <summary>Сборщик геометрии: GeometryGroup с заливкой Nonzero — тело
     /// добавляется обходом с положительной площадью, вырез — с отрицательной.</summary>
-    private sealed class B
+    private sealed class GeometryBuilder
     {
         private readonly GeometryGroup _g = new() { FillRule = FillRule.Nonzero };
 
-        public B() => _g.Children.Add(Frame());
+        public GeometryBuilder() => _g.Children.Add(Frame());
 
         public void Add(List<Point> poly) => Push(poly, true);
         public void Sub(List<Point> poly) => Push(poly, false);
-        public void Circle(double cx, double cy, double r) => Add(UniversitySchedule.Win.Controls.ThemeIcons.Circle(cx, cy, r));
+        public void Circle(double cx, double cy, double r) => Add(ThemeIcons.Circle(cx, cy, r));
 
         private void Push(List<Point> poly, bool positive)
         {
             if (poly is null || poly.Count < 3)
                 return;
-            double area = SvgPath.Area(poly);
+            double area = PolygonMath.Area(poly);
             bool alreadyPositive = area >= 0;
             bool wanted = positive ? alreadyPositive : !alreadyPositive;
             _g.Children.Add(Fig(wanted ? poly : poly.AsEnumerable().Reverse().ToList()));

@@ -161,7 +161,7 @@ public sealed partial class SchedulePage : Page
             var slots = Data.Slots;
             if (slots.Count == 0) return;
 
-            double dayW = (vw - TimeW) / 7f;
+            double dayW = (vw - TimeW) / 7;
             double rowH = Math.Max(MinRowH, (vh - HeaderH) / slots.Count);
             double height = HeaderH + rowH * slots.Count;
             TableCanvas.Width = vw;
@@ -239,7 +239,7 @@ public sealed partial class SchedulePage : Page
             Canvas.SetLeft(stack, x); Canvas.SetTop(stack, 0);
             TableCanvas.Children.Add(stack);
 
-            string? note = makeup != null ? "补课日：上 " + SchoolDate.Short(makeup.Value.Item2.SourceDate) + " 的课"
+            string? note = makeup != null ? "补课日：上 " + SchoolDate.Short(makeup.Value.Makeup.SourceDate) + " 的课"
                 : hol != null ? $"{hol.Name}：放假" : null;
             if (note != null) ToolTipService.SetToolTip(stack, note);
         }

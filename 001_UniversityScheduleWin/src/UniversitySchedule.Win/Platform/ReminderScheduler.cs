@@ -37,7 +37,7 @@ public sealed class ReminderScheduler : IDisposable
         if (was) TempCloseChanged?.Invoke();
     }
 
-    private static string EventKey(Core.ClassEvent? e) => e is null ? "" : $"{e.Date:yyyyMMdd}|{e.Course.Id}";
+    private static string EventKey(ClassEvent? e) => e is null ? "" : $"{e.Date:yyyyMMdd}|{e.Course.Id}";
     private void ClearTempClose()
     {
         bool was = _tempClosedKey is not null;

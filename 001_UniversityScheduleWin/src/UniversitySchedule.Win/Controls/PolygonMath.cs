@@ -5,7 +5,7 @@ using Windows.Foundation;
 
 namespace UniversitySchedule.Win.Controls;
 
-internal static class SvgPath
+internal static class PolygonMath
 {
     public static double Area(List<Point> pts)
     {
